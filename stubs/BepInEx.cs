@@ -1,0 +1,59 @@
+// Stand-in for BepInEx, the plug-in loader (a host): the attributes, BaseUnityPlugin and its logger.
+using System;
+using System.Reflection;
+
+namespace BepInEx
+{
+    [AttributeUsage(AttributeTargets.Class)]
+    public class BepInPlugin : Attribute
+    {
+        public string GUID, Name, Version;
+        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; Version = version; }
+    }
+
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public class BepInDependency : Attribute
+    {
+        public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
+        public string DependencyGUID;
+        public DependencyFlags Flags;
+        public BepInDependency(string guid) : this(guid, DependencyFlags.HardDependency) { }
+        public BepInDependency(string guid, DependencyFlags flags) { DependencyGUID = guid; Flags = flags; }
+    }
+
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public class BepInProcess : Attribute
+    {
+        public string ProcessName;
+        public BepInProcess(string name) { ProcessName = name; }
+    }
+
+    public abstract class BaseUnityPlugin : UnityEngine.MonoBehaviour
+    {
+        protected Logging.ManualLogSource Logger { get; }
+
+        protected BaseUnityPlugin()
+        {
+            BepInPlugin info = GetType().GetCustomAttribute<BepInPlugin>();
+            Logger = new Logging.ManualLogSource(info != null ? info.Name : GetType().Name);
+        }
+    }
+}
+
+namespace BepInEx.Logging
+{
+    public class ManualLogSource
+    {
+        public string SourceName { get; }
+        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+
+        public void LogInfo(object data) { Log("Info", data); }
+        public void LogWarning(object data) { Log("Warning", data); }
+        public void LogError(object data) { Log("Error", data); }
+
+        private void Log(string level, object data)
+        {
+            Console.WriteLine("[" + level.PadRight(7) + ":" + SourceName + "] " + data);
+        }
+    }
+}
