@@ -17,7 +17,10 @@ namespace GlobalProliferatorSupply.Tests
         public Host()
         {
             typeof(GPSPlugin).GetMethod("Awake", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Plugin, null);
+            // The game's own tables, built before the mods' protos are added.
             EarlyAtlas.Create();
+            UIBuildMenu.StaticLoad();
+            PlanetFactory.InitPrefabDescArray();
             LDBTool.OnGameDataLoaded();
             GameMain.history = new GameHistoryData();
             GameMain.history.Init();
