@@ -14,7 +14,7 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
+        public enum DependencyFlags { HardDependency = 1 }
         public string DependencyGUID;
         public DependencyFlags Flags;
         public BepInDependency(string guid) : this(guid, DependencyFlags.HardDependency) { }

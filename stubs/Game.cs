@@ -105,7 +105,7 @@ public class Proto
     public string sid;
 }
 
-public enum ERecipeType { None = 0, Smelt = 1, Assemble = 4 }
+public enum ERecipeType { Smelt = 1, Assemble = 4 }
 
 public class ItemProto : Proto
 {
