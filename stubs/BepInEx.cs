@@ -7,25 +7,22 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {
-        public string GUID, Name, Version;
-        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; Version = version; }
+        public string Name;
+        public BepInPlugin(string guid, string name, string version) { Name = name; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
         public enum DependencyFlags { HardDependency = 1 }
-        public string DependencyGUID;
-        public DependencyFlags Flags;
-        public BepInDependency(string guid) : this(guid, DependencyFlags.HardDependency) { }
-        public BepInDependency(string guid, DependencyFlags flags) { DependencyGUID = guid; Flags = flags; }
+        public BepInDependency(string guid) { }
+        public BepInDependency(string guid, DependencyFlags flags) { }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInProcess : Attribute
     {
-        public string ProcessName;
-        public BepInProcess(string name) { ProcessName = name; }
+        public BepInProcess(string name) { }
     }
 
     public abstract class BaseUnityPlugin : UnityEngine.MonoBehaviour
@@ -44,8 +41,8 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
-        public string SourceName { get; }
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+        private readonly string sourceName;
+        public ManualLogSource(string sourceName) { this.sourceName = sourceName; }
 
         public void LogInfo(object data) { Log("Info", data); }
         public void LogWarning(object data) { Log("Warning", data); }
@@ -53,7 +50,7 @@ namespace BepInEx.Logging
 
         private void Log(string level, object data)
         {
-            Console.WriteLine("[" + level.PadRight(7) + ":" + SourceName + "] " + data);
+            Console.WriteLine("[" + level.PadRight(7) + ":" + sourceName + "] " + data);
         }
     }
 }

@@ -7,8 +7,7 @@ namespace CommonAPI
     [AttributeUsage(AttributeTargets.Class)]
     public class CommonAPISubmoduleDependency : Attribute
     {
-        public string[] Modules;
-        public CommonAPISubmoduleDependency(params string[] modules) { Modules = modules; }
+        public CommonAPISubmoduleDependency(params string[] modules) { }
     }
 }
 
@@ -17,8 +16,7 @@ namespace CommonAPI.Systems
     public class TabData
     {
         public string name;
-        public string iconPath;
-        public TabData(string name, string iconPath) { this.name = name; this.iconPath = iconPath; }
+        public TabData(string name, string iconPath) { this.name = name; }
     }
 
     public static class TabSystem

@@ -120,14 +120,7 @@ public class ItemProto : Proto
     internal Sprite _iconSprite;
     public Sprite iconSprite { get { return _iconSprite; } }
 
-    public void Preload(int index)
-    {
-        ModelProto model = LDB.models.Select(ModelIndex);
-        prefabDesc = model != null ? model.prefabDesc : PrefabDesc.none;
-        recipes = new List<RecipeProto>();
-        foreach (RecipeProto r in LDB.recipes.dataArray)
-            if (Array.IndexOf(r.Results, ID) >= 0) recipes.Add(r);
-    }
+    public void Preload(int index) { }
 
     public static void InitConstructableItems() { }
     public static void InitItemIds() { }
@@ -266,9 +259,9 @@ public static class LDB
             new ItemProto { ID = 2103, Name = "行星内物流运输站", name = "行星内物流运输站", Type = 6, StackSize = 10, GridIndex = 2601,
                 BuildIndex = 501, ModelIndex = 50, ModelCount = 1, HpMax = 1500, IsEntity = true, CanBuild = true, BuildMode = 1,
                 IconPath = "Icons/ItemRecipe/logistic-station", DescFields = new[] { 11, 12 },
-                _iconSprite = new Sprite { name = "logistic-station" } });
+                _iconSprite = new Sprite() });
         foreach (ItemProto it in items.dataArray)
-            if (it._iconSprite == null) it._iconSprite = new Sprite { name = it.name };
+            if (it._iconSprite == null) it._iconSprite = new Sprite();
     }
 }
 

@@ -42,10 +42,7 @@ namespace UnityEngine
         public Color GetColor(string name) { colors.TryGetValue(name, out Color c); return c; }
     }
 
-    public class Sprite : Object
-    {
-        public string name;
-    }
+    public class Sprite : Object { }
 
     public struct Bounds { }
 }
