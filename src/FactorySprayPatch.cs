@@ -1,6 +1,7 @@
 using HarmonyLib;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Threading;
 
 namespace GlobalProliferatorSupply
 {
@@ -83,7 +84,7 @@ namespace GlobalProliferatorSupply
                 if (s <= 0) continue;
                 int q = s * lvl;
                 if (incServed[k] >= q) continue;
-                ScanCount++;
+                Interlocked.Increment(ref ScanCount);
 
                 // Dividing rounds down, so a gap smaller than one level is left unfilled.
                 int inc = (q - incServed[k]) / lvl;
@@ -96,7 +97,7 @@ namespace GlobalProliferatorSupply
                 // Fewer uses than requested may be granted; only the granted amount is added to
                 // the slot.
                 incServed[k] += got * lvl;
-                SprayCount += got;
+                Interlocked.Add(ref SprayCount, got);
 
                 if (!logged)
                 {

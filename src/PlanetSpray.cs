@@ -141,12 +141,13 @@ using System.Threading;
             // Consumed is swapped to zero atomically, so uses taken during this pass count toward
             // the next one.
             int consumed = Interlocked.Exchange(ref h.Consumed, 0);
-            // Switching item type drops leftover partial uses, because they were measured against
-            // the old per-item count.
+            // Switching item type drops leftover partial uses and the uses taken since the last
+            // pass, because they were drawn from the old type's stock.
             if (h.ItemId != itemId)
             {
                 h.ItemId = itemId;
                 h.Debt = 0;
+                consumed = 0;
             }
             h.Debt += consumed;
             // Whole items used are removed and the remainder is carried over, e.g. per=60 and

@@ -488,10 +488,11 @@ namespace GlobalProliferatorSupply
         // 在母本 BuildIndex 的百位组内挑一个没被占用的 BuildIndex
         private static int FreeBuildIndex(int origBuildIndex)
         {
-            // Example: a source BuildIndex of 503 tries 500 through 512 and takes the first one no
-            // other item uses; if all thirteen are used it returns 504.
+            // Example: a source BuildIndex of 503 tries 501 through 512 (the build bar never shows
+            // column zero) and takes the first one no other item uses; if all twelve are used it
+            // returns 504.
             int baseh = origBuildIndex / 100;
-            for (int off = 0; off <= 12; off++)
+            for (int off = 1; off <= 12; off++)
             {
                 int cand = baseh * 100 + off;
                 bool used = false;

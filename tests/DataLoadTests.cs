@@ -20,7 +20,8 @@ namespace GlobalProliferatorSupply.Tests
             Assert.Equal(PluginConstants.ITEM_DESC, item.description);
             Assert.Equal(GPSPlugin.TabIndex * 1000 + 101, item.GridIndex);
             int hundred = tower.BuildIndex / 100 * 100;
-            int free = Enumerable.Range(hundred, 13).First(b => !LDB.items.dataArray.Any(i => i.ID != 9600 && i.BuildIndex == b));
+            // The build bar shows columns 1 to 12 of a row, never column zero.
+            int free = Enumerable.Range(hundred + 1, 12).First(b => !LDB.items.dataArray.Any(i => i.ID != 9600 && i.BuildIndex == b));
             Assert.Equal(free, item.BuildIndex);
             Assert.Equal(Registry.ModelId, item.ModelIndex);
             Assert.Equal(9600, UIBuildMenu.protoIds[item.BuildIndex / 100, item.BuildIndex % 100]);

@@ -72,12 +72,12 @@ namespace GlobalProliferatorSupply.Tests
             PlanetSpray.Sync(a.Factory, towers);
             Assert.Equal(5 * 12 - 7, Remaining(103));
 
-            // A switch of proliferator type drops the old type's carried uses.
+            // A switch of proliferator type drops the old type's carried and newly taken uses.
             Assert.Equal(5, PlanetSpray.Take(103, 5));
             a.Factory.transport.stationPool[1].storage[0].itemId = 1142;
             PlanetSpray.Sync(a.Factory, towers);
             Assert.Equal(2, PlanetSpray.Level(103));
-            Assert.Equal(5 * 24 - 5, Remaining(103));
+            Assert.Equal(5 * 24, Remaining(103));
 
             // A planet with no hub of its own draws from the one active hub, and from none when two are.
             Assert.Equal(2, PlanetSpray.Level(999));
