@@ -13,7 +13,7 @@ using xiaoye97;
 
 namespace GlobalProliferatorSupply
 {
-    [BepInPlugin("com.seltavia.globalproliferatorsupply", "GlobalProliferatorSupply", "2.3.0")]
+    [BepInPlugin(PluginConstants.GUID, PluginConstants.NAME, PluginConstants.VERSION)]
     [BepInDependency("dsp.common-api.CommonAPI")]
     [BepInDependency("crecheng.DSPModSave")]
     [BepInDependency("me.xiaoye97.plugin.Dyson.LDBTool", BepInDependency.DependencyFlags.HardDependency)]
@@ -38,7 +38,7 @@ namespace GlobalProliferatorSupply
             {
                 // 注册独立分页（主建筑菜单新增「全球供应」）
                 // 先于 Harmony 与 LDBTool，保证 9600/9601 的分页索引已写入
-                TabIndex = TabSystem.RegisterTab("gps:GlobalSupplyTab", new TabData("全球供应", "Icons/ItemRecipe/logistic-station"));
+                TabIndex = TabSystem.RegisterTab(PluginConstants.TAB_ID, new TabData(PluginConstants.TAB_NAME, PluginConstants.TAB_ICON));
                 Log.LogInfo("[GPS] 分页「全球供应」索引=" + TabIndex);
             }
             catch (Exception ex)
@@ -50,7 +50,7 @@ namespace GlobalProliferatorSupply
             LDBTool.PreAddDataAction += Registry.OnPreAddData;
             LDBTool.PostAddDataAction += Registry.OnPostAddData;
 
-            Harmony h = new Harmony("com.seltavia.globalproliferatorsupply");
+            Harmony h = new Harmony(PluginConstants.GUID);
 
             // 每类补丁独立应用；任何一类失败不会连锁导致其它类静默失效
             PatchSafe(h, typeof(StationWindowPatches));
@@ -113,13 +113,13 @@ namespace GlobalProliferatorSupply
                     // Runs once, on the first pass where GameMain.history exists; the Init and
                     // SetForNewGame postfixes also add 9601, so this covers a history that was
                     // already built before they ran.
-                    if (GameMain.history.recipeUnlocked != null) GameMain.history.recipeUnlocked.Add(9601);
+                    if (GameMain.history.recipeUnlocked != null) GameMain.history.recipeUnlocked.Add(PluginConstants.RECIPE_ID);
                     Log.LogInfo("[GPS] 配方 9601 已强制解锁");
                 }
                 catch (Exception) { }
             }
 
-            if (!iconEnsured && GameMain.iconSet != null && LDB.recipes.Select(9601) != null)
+            if (!iconEnsured && GameMain.iconSet != null && LDB.recipes.Select(PluginConstants.RECIPE_ID) != null)
             {
                 // Both flags are set before the try, so each step is tried once per session even
                 // if it throws; a failure is not retried on the next pass.
@@ -129,8 +129,8 @@ namespace GlobalProliferatorSupply
                     IconSet ic = GameMain.iconSet;
                     // The atlas is rebuilt only when recipe 9601 has no slot in recipeIconIndex: a
                     // null or too-short array, or a zero entry, all count as missing.
-                    bool needRebuild = ic.recipeIconIndex == null || ic.recipeIconIndex.Length <= 9601 ||
-                                       ic.recipeIconIndex[9601] == 0;
+                    bool needRebuild = ic.recipeIconIndex == null || ic.recipeIconIndex.Length <= PluginConstants.RECIPE_ID ||
+                                       ic.recipeIconIndex[PluginConstants.RECIPE_ID] == 0;
                     if (needRebuild)
                     {
                         // Create is called again on an existing IconSet, so its private loaded
@@ -143,12 +143,12 @@ namespace GlobalProliferatorSupply
                     }
                     else
                     {
-                        Log.LogInfo("[GPS] 图集已包含配方图标 idx=" + ic.recipeIconIndex[9601]);
+                        Log.LogInfo("[GPS] 图集已包含配方图标 idx=" + ic.recipeIconIndex[PluginConstants.RECIPE_ID]);
                     }
-                    RecipeProto ropt = LDB.recipes.Select(9601);
+                    RecipeProto ropt = LDB.recipes.Select(PluginConstants.RECIPE_ID);
                     Log.LogInfo("[GPS] 配方状态：GridIndex=" + (ropt != null ? ropt.GridIndex : -1) +
-                                " 解锁=" + (GameMain.history != null && GameMain.history.RecipeUnlocked(9601)) +
-                                " 物品解锁=" + (GameMain.history != null && GameMain.history.ItemUnlocked(9600)));
+                                " 解锁=" + (GameMain.history != null && GameMain.history.RecipeUnlocked(PluginConstants.RECIPE_ID)) +
+                                " 物品解锁=" + (GameMain.history != null && GameMain.history.ItemUnlocked(PluginConstants.ITEM_ID)));
                 }
                 catch (Exception ex)
                 {
@@ -190,8 +190,8 @@ namespace GlobalProliferatorSupply
             LDB.models.OnAfterDeserialize();
 
             // 以原版物品 2103 为母本
-            ItemProto src = LDB.items.Select(2103);
-            if (src == null) { GPSPlugin.Log.LogError("[GPS] 找不到原版物品 " + 2103); return; }
+            ItemProto src = LDB.items.Select(PluginConstants.ORIG_STATION_ID);
+            if (src == null) { GPSPlugin.Log.LogError("[GPS] 找不到原版物品 " + PluginConstants.ORIG_STATION_ID); return; }
 
             // 母本物品的模型
             ModelProto srcModel = LDB.models.Select(src.ModelIndex);
@@ -206,7 +206,7 @@ namespace GlobalProliferatorSupply
             RegisterItem(src, ModelId);
             RegisterRecipe(src);
 
-            GPSPlugin.Log.LogInfo("[GPS] 注册完成：模型=" + ModelId + " 物品=" + 9600 + " 配方=" + 9601);
+            GPSPlugin.Log.LogInfo("[GPS] 注册完成：模型=" + ModelId + " 物品=" + PluginConstants.ITEM_ID + " 配方=" + PluginConstants.RECIPE_ID);
         }
 
         public static void OnPostAddData()
@@ -218,8 +218,8 @@ namespace GlobalProliferatorSupply
             LDB.recipes.OnAfterDeserialize();
             LDB.models.OnAfterDeserialize();
 
-            PreloadItem(9600);
-            PreloadRecipe(9601);
+            PreloadItem(PluginConstants.ITEM_ID);
+            PreloadRecipe(PluginConstants.RECIPE_ID);
 
             // 补全克隆物品/配方的名称、描述与图标
             FixupTextAndIcon();
@@ -307,14 +307,14 @@ namespace GlobalProliferatorSupply
                 pd.stationMaxDroneCount = psrc.stationMaxDroneCount;
                 pd.stationMaxEnergyAcc = psrc.stationMaxEnergyAcc;
             }
-            Color blue = new Color(0.2f, 0.4f, 1f, 1f);
+            Color blue = new Color(PluginConstants.TINT_R, PluginConstants.TINT_G, PluginConstants.TINT_B, 1f);
             TintMaterials(pd, blue);
             // The clone is always a station that holds one item kind, up to 30000 units, and has
             // no ships, whatever the source model allowed.
             pd.isStation = true;
             pd.isCollectStation = false;
             pd.isVeinCollector = false;
-            pd.stationMaxItemCount = 30000;
+            pd.stationMaxItemCount = PluginConstants.TOWER_MAX_ITEM_COUNT;
             pd.stationMaxItemKinds = 1;
             pd.stationMaxShipCount = 0;
             pd.modelIndex = id;
@@ -357,11 +357,11 @@ namespace GlobalProliferatorSupply
         private static void RegisterItem(ItemProto src, int modelId)
         {
             ItemProto item = new ItemProto();
-            item.ID = 9600;
-            item.Name = "全球增产剂供应";
-            item.name = "全球增产剂供应";
-            item.Description = "全球供应塔：仅可仓储与需求增产剂。塔内有增产剂库存时，本星球所有建筑的生产原料自动带上增产效果，无需喷涂机与传送带。";
-            item.description = "全球供应塔：仅可仓储与需求增产剂。塔内有增产剂库存时，本星球所有建筑的生产原料自动带上增产效果，无需喷涂机与传送带。";
+            item.ID = PluginConstants.ITEM_ID;
+            item.Name = PluginConstants.ITEM_NAME;
+            item.name = PluginConstants.ITEM_NAME;
+            item.Description = PluginConstants.ITEM_DESC;
+            item.description = PluginConstants.ITEM_DESC;
             item.Type = src.Type;
             item.StackSize = src.StackSize;
             // GridIndex 首位为分页索引
@@ -390,31 +390,31 @@ namespace GlobalProliferatorSupply
             int sprayerId = ResolveSprayerId();
 
             RecipeProto recipe = new RecipeProto();
-            recipe.ID = 9601;
-            recipe.Name = "全球增产剂供应";
-            recipe.name = "全球增产剂供应";
-            recipe.Description = "全球供应塔：仅可仓储与需求增产剂。塔内有增产剂库存时，本星球所有建筑的生产原料自动带上增产效果，无需喷涂机与传送带。";
+            recipe.ID = PluginConstants.RECIPE_ID;
+            recipe.Name = PluginConstants.ITEM_NAME;
+            recipe.name = PluginConstants.ITEM_NAME;
+            recipe.Description = PluginConstants.ITEM_DESC;
             recipe.Type = ERecipeType.Assemble;
             recipe.Handcraft = true;
             recipe.Explicit = true;
-            recipe.TimeSpend = 600;
+            recipe.TimeSpend = PluginConstants.RECIPE_TIME;
             // Costs one of item 2103 and 100 of the resolved sprayer item and yields one 9600; 600
             // is the craft time in ticks.
-            recipe.Items = new int[] { 2103, sprayerId };
-            recipe.ItemCounts = new int[] { 1, 100 };
-            recipe.Results = new int[] { 9600 };
+            recipe.Items = new int[] { PluginConstants.ORIG_STATION_ID, sprayerId };
+            recipe.ItemCounts = new int[] { 1, PluginConstants.SPRAYERS_PER_RECIPE };
+            recipe.Results = new int[] { PluginConstants.ITEM_ID };
             recipe.ResultCounts = new int[] { 1 };
             // GridIndex 首位为分页索引
             recipe.GridIndex = (((GPSPlugin.TabIndex > 0) ? GPSPlugin.TabIndex : 1) * 1000) + 101;
             recipe.IconPath = src.IconPath;
             // 挂在母本物品配方所用的科技上，随该科技解锁
-            RecipeProto srcRecipe = FindRecipeFor(2103);
+            RecipeProto srcRecipe = FindRecipeFor(PluginConstants.ORIG_STATION_ID);
             // If no recipe produces 2103, preTech is null and the recipe is tied to no tech; it is
             // then reachable only through the forced unlocks.
             recipe.preTech = (srcRecipe != null) ? srcRecipe.preTech : null;
             if (recipe.preTech != null) AppendRecipeToTech(recipe.preTech);
             LDBTool.PreAddProto(recipe);
-            GPSPlugin.Log.LogInfo("[GPS] 配方已注册：GridIndex=" + recipe.GridIndex + " 材料=" + 2103 + "x1 + " + sprayerId + "x" + 100);
+            GPSPlugin.Log.LogInfo("[GPS] 配方已注册：GridIndex=" + recipe.GridIndex + " 材料=" + PluginConstants.ORIG_STATION_ID + "x1 + " + sprayerId + "x" + PluginConstants.SPRAYERS_PER_RECIPE);
         }
 
         // 按首个产物 ID 找配方
@@ -437,11 +437,11 @@ namespace GlobalProliferatorSupply
             int[] ids = tech.UnlockRecipes;
             // The array is replaced rather than resized, and 9601 is never added twice, so
             // repeated registration is harmless.
-            if (ids == null) { tech.UnlockRecipes = new int[] { 9601 }; return; }
-            for (int i = 0; i < ids.Length; i++) if (ids[i] == 9601) return;
+            if (ids == null) { tech.UnlockRecipes = new int[] { PluginConstants.RECIPE_ID }; return; }
+            for (int i = 0; i < ids.Length; i++) if (ids[i] == PluginConstants.RECIPE_ID) return;
             int[] newIds = new int[ids.Length + 1];
             Array.Copy(ids, newIds, ids.Length);
-            newIds[ids.Length] = 9601;
+            newIds[ids.Length] = PluginConstants.RECIPE_ID;
             tech.UnlockRecipes = newIds;
             GPSPlugin.Log.LogInfo("[GPS] 已把配方加入科技 " + tech.ID + " 的解锁列表");
         }
@@ -461,7 +461,7 @@ namespace GlobalProliferatorSupply
                     n.IndexOf("Spray Coater", StringComparison.OrdinalIgnoreCase) >= 0)
                     return it.ID;
             }
-            return 1144;
+            return PluginConstants.SPRAYER_ITEM_ID;
         }
 
         private static int NextModelId()
@@ -501,7 +501,7 @@ namespace GlobalProliferatorSupply
                     ItemProto it = LDB.items.dataArray[i];
                     // Item 9600 itself is skipped so a second run does not count its own slot as
                     // taken.
-                    if (it != null && it.ID != 9600 && it.BuildIndex == cand) { used = true; break; }
+                    if (it != null && it.ID != PluginConstants.ITEM_ID && it.BuildIndex == cand) { used = true; break; }
                 }
                 if (!used) return cand;
             }
@@ -511,12 +511,12 @@ namespace GlobalProliferatorSupply
         // 补全克隆物品/配方的名称与描述，并从母本物品复制面板字段与图标。
         internal static void FixupTextAndIcon()
         {
-            ItemProto psrc = LDB.items.Select(2103);
-            ItemProto item = LDB.items.Select(9600);
+            ItemProto psrc = LDB.items.Select(PluginConstants.ORIG_STATION_ID);
+            ItemProto item = LDB.items.Select(PluginConstants.ITEM_ID);
             if (item != null)
             {
-                item.name = "全球增产剂供应";
-                item.description = "全球供应塔：仅可仓储与需求增产剂。塔内有增产剂库存时，本星球所有建筑的生产原料自动带上增产效果，无需喷涂机与传送带。";
+                item.name = PluginConstants.ITEM_NAME;
+                item.description = PluginConstants.ITEM_DESC;
                 // 复用母本物品的数据字段与图标
                 if (psrc != null)
                 {
@@ -527,11 +527,11 @@ namespace GlobalProliferatorSupply
                 }
             }
 
-            RecipeProto recipe = LDB.recipes.Select(9601);
+            RecipeProto recipe = LDB.recipes.Select(PluginConstants.RECIPE_ID);
             if (recipe != null)
             {
-                recipe.name = "全球增产剂供应";
-                recipe.description = "全球供应塔：仅可仓储与需求增产剂。塔内有增产剂库存时，本星球所有建筑的生产原料自动带上增产效果，无需喷涂机与传送带。";
+                recipe.name = PluginConstants.ITEM_NAME;
+                recipe.description = PluginConstants.ITEM_DESC;
                 // 配方图标同样取自母本物品
                 if (psrc != null) CopySprite(psrc, recipe);
             }
@@ -662,7 +662,7 @@ namespace GlobalProliferatorSupply
         {
             // Only raises a false result for 9601; other recipes and existing true results pass
             // through unchanged.
-            if (!__result && recipeId == 9601) __result = true;
+            if (!__result && recipeId == PluginConstants.RECIPE_ID) __result = true;
         }
 
         private static void Unlock(GameHistoryData h)
@@ -670,7 +670,7 @@ namespace GlobalProliferatorSupply
             if (h == null || h.recipeUnlocked == null) return;
             // recipeUnlocked behaves as a set, so the repeated adds from Init, SetForNewGame and
             // Update are idempotent.
-            h.recipeUnlocked.Add(9601);
+            h.recipeUnlocked.Add(PluginConstants.RECIPE_ID);
         }
     }
 
@@ -711,7 +711,7 @@ namespace GlobalProliferatorSupply
             // nothing rather than the full list.
             if (icon == null || icon.itemIconIndex == null) return false;
 
-            int[] allowed = new int[] { 1141, 1142, 1143 };
+            int[] allowed = new int[] { PluginConstants.PROLIF_MK1, PluginConstants.PROLIF_MK2, PluginConstants.PROLIF_MK3 };
             int slot = 0;
             for (int i = 0; i < allowed.Length && slot < protoArray.Length && slot < indexArray.Length; i++)
             {
@@ -774,8 +774,8 @@ namespace GlobalProliferatorSupply
                 // Runs before every atlas build, so the name, description and sprite copied from
                 // item 2103 are in place when the icons are gathered.
                 Registry.FixupTextAndIcon();
-                ItemProto item = LDB.items.Select(9600);
-                RecipeProto recipe = LDB.recipes.Select(9601);
+                ItemProto item = LDB.items.Select(PluginConstants.ITEM_ID);
+                RecipeProto recipe = LDB.recipes.Select(PluginConstants.RECIPE_ID);
                 GPSPlugin.Log.LogInfo("[GPS] 图集创建前修正：item.icon=" + ((item != null && item.iconSprite != null) ? "OK" : "null") +
                     " recipe.icon=" + ((recipe != null && recipe.iconSprite != null) ? "OK" : "null") +
                     " name=" + (item == null ? "null" : item.name));
