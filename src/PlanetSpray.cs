@@ -151,12 +151,12 @@ using System.Threading;
             }
             h.Debt += consumed;
             // Whole items used are removed and the remainder is carried over, e.g. per=60 and
-            // debt=130 gives def=2 and debt=10.
-            int def = h.Debt / per;
-            h.Debt -= def * per;
+            // debt=130 gives deduct=2 and debt=10.
+            int deduct = h.Debt / per;
+            h.Debt -= deduct * per;
 
-            if (def > 0 && towers != null)
-                DeductItems(towers, itemId, def);
+            if (deduct > 0 && towers != null)
+                DeductItems(towers, itemId, deduct);
 
             int stock = 0;
             if (towers != null)

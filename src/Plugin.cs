@@ -145,8 +145,8 @@ namespace GlobalProliferatorSupply
                     {
                         Log.LogInfo("[GPS] 图集已包含配方图标 idx=" + ic.recipeIconIndex[PluginConstants.RECIPE_ID]);
                     }
-                    RecipeProto ropt = LDB.recipes.Select(PluginConstants.RECIPE_ID);
-                    Log.LogInfo("[GPS] 配方状态：GridIndex=" + (ropt != null ? ropt.GridIndex : -1) +
+                    RecipeProto recipe = LDB.recipes.Select(PluginConstants.RECIPE_ID);
+                    Log.LogInfo("[GPS] 配方状态：GridIndex=" + (recipe != null ? recipe.GridIndex : -1) +
                                 " 解锁=" + (GameMain.history != null && GameMain.history.RecipeUnlocked(PluginConstants.RECIPE_ID)) +
                                 " 物品解锁=" + (GameMain.history != null && GameMain.history.ItemUnlocked(PluginConstants.ITEM_ID)));
                 }
@@ -491,10 +491,10 @@ namespace GlobalProliferatorSupply
             // Example: a source BuildIndex of 503 tries 501 through 512 (the build bar never shows
             // column zero) and takes the first one no other item uses; if all twelve are used it
             // returns 504.
-            int baseh = origBuildIndex / 100;
+            int group = origBuildIndex / 100;
             for (int off = 1; off <= 12; off++)
             {
-                int cand = baseh * 100 + off;
+                int cand = group * 100 + off;
                 bool used = false;
                 for (int i = 0; i < LDB.items.dataArray.Length; i++)
                 {
@@ -511,19 +511,19 @@ namespace GlobalProliferatorSupply
         // 补全克隆物品/配方的名称与描述，并从母本物品复制面板字段与图标。
         internal static void FixupTextAndIcon()
         {
-            ItemProto psrc = LDB.items.Select(PluginConstants.ORIG_STATION_ID);
+            ItemProto src = LDB.items.Select(PluginConstants.ORIG_STATION_ID);
             ItemProto item = LDB.items.Select(PluginConstants.ITEM_ID);
             if (item != null)
             {
                 item.name = PluginConstants.ITEM_NAME;
                 item.description = PluginConstants.ITEM_DESC;
                 // 复用母本物品的数据字段与图标
-                if (psrc != null)
+                if (src != null)
                 {
                     // DescFields is cloned so later edits to one item's array do not reach the
                     // other.
-                    if (psrc.DescFields != null) item.DescFields = (int[])psrc.DescFields.Clone();
-                    CopySprite(psrc, item);
+                    if (src.DescFields != null) item.DescFields = (int[])src.DescFields.Clone();
+                    CopySprite(src, item);
                 }
             }
 
@@ -533,7 +533,7 @@ namespace GlobalProliferatorSupply
                 recipe.name = PluginConstants.ITEM_NAME;
                 recipe.description = PluginConstants.ITEM_DESC;
                 // 配方图标同样取自母本物品
-                if (psrc != null) CopySprite(psrc, recipe);
+                if (src != null) CopySprite(src, recipe);
             }
         }
 
@@ -542,16 +542,16 @@ namespace GlobalProliferatorSupply
         {
             try
             {
-                PropertyInfo gp = src.GetType().GetProperty("iconSprite");
-                Sprite sp = (gp != null) ? gp.GetValue(src, null) as Sprite : null;
-                if (sp == null) return;
+                PropertyInfo srcProp = src.GetType().GetProperty("iconSprite");
+                Sprite sprite = (srcProp != null) ? srcProp.GetValue(src, null) as Sprite : null;
+                if (sprite == null) return;
                 Type t = dst.GetType();
-                PropertyInfo sp2 = t.GetProperty("iconSprite");
+                PropertyInfo dstProp = t.GetProperty("iconSprite");
                 // A writable property is preferred; otherwise the backing field _iconSprite is
                 // set. A null source sprite leaves the target unchanged.
-                if (sp2 != null && sp2.CanWrite) { sp2.SetValue(dst, sp, null); return; }
-                FieldInfo sf = t.GetField("_iconSprite", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-                if (sf != null) sf.SetValue(dst, sp);
+                if (dstProp != null && dstProp.CanWrite) { dstProp.SetValue(dst, sprite, null); return; }
+                FieldInfo dstField = t.GetField("_iconSprite", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+                if (dstField != null) dstField.SetValue(dst, sprite);
             }
             catch (Exception) { }
         }

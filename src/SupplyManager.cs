@@ -28,7 +28,7 @@ namespace GlobalProliferatorSupply
                         if (sc == null || sc.id != k || sc.storage == null) continue;
                         if (!StationUI.IsOurTower(pf, sc.entityId)) continue;
                         // Only towers that currently hold proliferator stock are passed to Sync.
-                        if (!HasDemandProliferator(sc)) continue;
+                        if (!HasProliferatorStock(sc)) continue;
                         if (towers == null) towers = new List<StationComponent>();
                         towers.Add(sc);
                     }
@@ -36,7 +36,7 @@ namespace GlobalProliferatorSupply
             }
         }
 
-        private static bool HasDemandProliferator(StationComponent sc)
+        private static bool HasProliferatorStock(StationComponent sc)
         {
             StationStore[] store = sc.storage;
             if (store == null) return false;
