@@ -1,8 +1,8 @@
 namespace GlobalProliferatorSupply
 {
     using System.Collections.Concurrent;
-using System.Collections.Generic;
-using System.Threading;
+    using System.Collections.Generic;
+    using System.Threading;
 
     public static class PlanetSpray
     {
@@ -98,7 +98,6 @@ using System.Threading;
             Hub h = hubs.GetOrAdd(factory.planetId, _ => new Hub());
 
             int itemId = 0;
-            int items = 0;
             if (towers != null)
             {
                 for (int t = 0; t < towers.Count; t++)
@@ -112,7 +111,6 @@ using System.Threading;
                             continue;
                         if (store[s].count <= 0) continue;
                         if (itemId == 0) itemId = id;
-                        if (id == itemId) items += store[s].count;
                     }
                 }
             }

@@ -307,8 +307,7 @@ namespace GlobalProliferatorSupply
                 pd.stationMaxDroneCount = psrc.stationMaxDroneCount;
                 pd.stationMaxEnergyAcc = psrc.stationMaxEnergyAcc;
             }
-            Color blue = new Color(PluginConstants.TINT_R, PluginConstants.TINT_G, PluginConstants.TINT_B, 1f);
-            TintMaterials(pd, blue);
+            TintMaterials(pd, new Color(PluginConstants.TINT_R, PluginConstants.TINT_G, PluginConstants.TINT_B, 1f));
             // The clone is always a station that holds one item kind, up to 30000 units, and has
             // no ships, whatever the source model allowed.
             pd.isStation = true;
@@ -702,8 +701,8 @@ namespace GlobalProliferatorSupply
 
             // Every slot is cleared so no leftover items from a previous listing show after the
             // three allowed ones.
-            System.Array.Clear(indexArray, 0, indexArray.Length);
-            System.Array.Clear(protoArray, 0, protoArray.Length);
+            Array.Clear(indexArray, 0, indexArray.Length);
+            Array.Clear(protoArray, 0, protoArray.Length);
 
             // 图标：用物品图标
             IconSet icon = GameMain.iconSet;
@@ -718,7 +717,7 @@ namespace GlobalProliferatorSupply
                 ItemProto it = LDB.items.Select(allowed[i]);
                 if (it == null) continue;
                 // An ID outside the icon index table gets icon 0.
-                indexArray[slot] = (uint)((it.ID >= 0 && it.ID < icon.itemIconIndex.Length) ? icon.itemIconIndex[it.ID] : 0);
+                indexArray[slot] = (it.ID >= 0 && it.ID < icon.itemIconIndex.Length) ? icon.itemIconIndex[it.ID] : 0;
                 protoArray[slot] = it;
                 slot++;
             }

@@ -16,7 +16,7 @@ namespace GlobalProliferatorSupply
             {
                 // Reads the private station id through reflection. Any failure results in null
                 // rather than an exception.
-                FieldInfo f = FieldLookup.Field(typeof(UIStationWindow), new string[] { "_stationId" });
+                FieldInfo f = FieldLookup.Field(typeof(UIStationWindow), "_stationId");
                 if (f == null) return null;
                 int sid = Convert.ToInt32(f.GetValue(win));
                 if (sid <= 0 || win.transport == null || win.transport.stationPool == null)

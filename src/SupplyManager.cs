@@ -45,8 +45,7 @@ namespace GlobalProliferatorSupply
                 int id = store[i].itemId;
                 if (id != PluginConstants.PROLIF_MK1 && id != PluginConstants.PROLIF_MK2 && id != PluginConstants.PROLIF_MK3)
                     continue;
-                if (store[i].count > 0) 
-                return true;
+                if (store[i].count > 0) return true;
             }
             return false;
         }
